@@ -1,0 +1,13 @@
+namespace UniversimPatcherMacOSX
+{
+	using AppKit;
+
+	static class MainClass
+	{
+		static void Main (string[] args)
+		{
+			NSApplication.Init ();
+			NSApplication.Main (args);
+		}
+	}
+}
