@@ -19,7 +19,7 @@ namespace ellania.mellaro
 		public static UInt32 blockSize = 0x10000; //64 Kb
 
 		private const string hdbExt = ".dqphdb";
-		private const string mainTreeHashData = "main.thd";
+		private const string mainTreeHashData = "main.dqpthd";
 		private const string gzcExt = ".dqpgzc";
 
 		public string patchDataDirectory { get; set; }
