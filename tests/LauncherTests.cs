@@ -12,6 +12,7 @@ public class LauncherTests
 {
 	const string Key = "0123456789abcdef0123";
 
+	// The update server runs while these tests do
 	public LauncherTests(UpdateServer server)
 	{
 	}

@@ -228,7 +228,7 @@ namespace AppKit
 			XElement nib = XElement.Load(Path.Combine(NSApplication.Contents, "Resources", name + ".xib"));
 			var objects = new Dictionary<string, NSObject> { { "-2", owner } };
 			var made = new List<NSObject>();
-			foreach (XElement e in nib.Descendants().Where(e => ((string)e.Attribute("id") ?? "-").First() != '-'
+			foreach (XElement e in nib.Descendants().Where(e => !((string)e.Attribute("id") ?? "-").StartsWith("-")
 					&& (e.Attribute("customClass") != null || Elements.ContainsKey(e.Name.LocalName)))) {
 				NSObject o = Make(e);
 				objects[(string)e.Attribute("id")] = o;
