@@ -118,7 +118,7 @@ namespace AppKit
 
 	public class NSControl : NSView
 	{
-		internal string stringValue = "";
+		string stringValue = "";
 		double doubleValue;
 		internal NSObject Target;
 		internal string Action;
@@ -180,7 +180,6 @@ namespace AppKit
 
 	public enum NSAlertStyle
 	{
-		Warning,
 		Informational,
 		Critical
 	}
@@ -207,7 +206,7 @@ namespace AppKit
 			Console.WriteLine(MessageText);
 			Console.WriteLine(InformativeText);
 			if (AccessoryView is NSTextField field)
-				field.stringValue = Console.In.ReadLine() ?? "";
+				field.StringValue = Console.In.ReadLine() ?? "";
 			return 1000; // the first button's return
 		}
 	}
