@@ -72,6 +72,14 @@ public class MellaRoTests
 		foreach (string f in Files)
 			Assert.Equal(File.ReadAllBytes(build + f), File.ReadAllBytes(install + f));
 		Assert.True(new UnixFileInfo(install + "run.sh").FileAccessPermissions.HasFlag(FileAccessPermissions.UserExecute));
+
+		// a block whose data does not match its served hash is not taken
+		string blockHashes = server.Updates + "/2/big.bin.dqphdb";
+		byte[] hdb = File.ReadAllBytes(blockHashes);
+		hdb[104 + 36 + 16] ^= 0xff; // block 1's SHA1, after the file header and block 0's record
+		File.WriteAllBytes(blockHashes, hdb);
+		ShortHashData bigEntry = Array.Find(hashData.data, entry => entry.fileName == "big.bin");
+		Assert.ThrowsAny<Exception>(() => patcher.PatchFileFS(source + version + "/big.bin", bigEntry.fileCreatedDate, bigEntry.fileMode, install + "big.bin"));
 	}
 
 	[Fact]

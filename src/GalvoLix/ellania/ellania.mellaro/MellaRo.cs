@@ -541,7 +541,10 @@ namespace ellania.mellaro
 										Console.Error.WriteLine( "Got block [" + i + "], compressed size [" + sizeToGet + "], decompressed size [" + bDecompressed.Length + "]" );
 									
 									// Compute SHA1 for block
-									ComputeBlockSHA1( bDecompressed );
+									if( HashMatch( ComputeBlockSHA1( bDecompressed ), remoteHashes.blockHashes[ i ].SHA1_data ) == false ) {
+										PatchException e = new PatchException( "Block [" + i + "] SHA1 mismatch in " + remoteName );
+										throw e;
+									}
 									
 									// Write it to file, with right offset
 									UInt64 offsetToWrite = ( UInt64 )i * remoteHashes.blockSize;
