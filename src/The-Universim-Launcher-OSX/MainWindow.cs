@@ -280,7 +280,7 @@ namespace UniversimPatcherMacOSX
 				String dirString = d.ToString();
 
 				hashData = patcher.GetTreeHashData(source + version + "/main.dqpthd"); 
-				if (hashData.version > 0 && hashData.version == 1009 && hashData.data.Length > 0) {
+				if (hashData.version > 0 && hashData.version == MellaRo.pVersion && hashData.data.Length > 0) {
 					UInt64 totalBytes = 0, procBytes = 0, speed = 0;
 				
 					DateTime time = DateTime.Now; 

@@ -16,7 +16,7 @@ namespace ellania.mellaro
 		private const ushort MAX_COMPRESSED_BLOCKS = 1000;
 		private const uint DEFAULT_BLOCK_SIZE = 65536u;
 		public const uint pVersion = 1009;
-		public static UInt32 blockSize = 0x10000; //64 Kb
+		public static UInt32 blockSize = DEFAULT_BLOCK_SIZE; //64 Kb
 
 		private const string hdbExt = ".dqphdb";
 		private const string mainTreeHashData = "main.dqpthd";
@@ -28,7 +28,7 @@ namespace ellania.mellaro
 
 		public int networkTimeout { get; set; }
 		// Constructor with specific block size
-		public MellaRo(UInt32 bSize = 0x10000)
+		public MellaRo(UInt32 bSize = DEFAULT_BLOCK_SIZE)
 		{
 			blockSize = bSize;
 			this.patchDataDirectory = null;
@@ -781,7 +781,7 @@ namespace ellania.mellaro
 		//######################################################################
 		//######################################################################
 		// bSize - block size, createCompressedData - compress blocks and create HDB files
-		public HashData GetHashMapFS( string fName, UInt32 bSize = ( UInt32 )0x10000, bool createCompressedData = false ) {
+		public HashData GetHashMapFS( string fName, UInt32 bSize = DEFAULT_BLOCK_SIZE, bool createCompressedData = false ) {
 			SHA1 shaM = new SHA1CryptoServiceProvider();
 			byte[] hashData;
 			FileStream wrFS = null;
@@ -906,7 +906,7 @@ namespace ellania.mellaro
 		//######################################################################
 		//######################################################################
 		//######################################################################
-		public void CreateHashMapFS( string fName, UInt32 bSize = ( UInt32 )0x10000, bool createCompressedData = false ) {
+		public void CreateHashMapFS( string fName, UInt32 bSize = DEFAULT_BLOCK_SIZE, bool createCompressedData = false ) {
 			HashData hD = GetHashMapFS( fName, bSize, createCompressedData );
 
 			string hdbFilePath = patchDataDirectory + GetRelativeName( fName + hdbExt, buildDataDirectory );
