@@ -59,8 +59,7 @@ namespace ellania.mellaro
 			try {
 				HttpWebResponse httpresp = ( HttpWebResponse )httpreq.GetResponse();
 				if ( httpresp.StatusCode == HttpStatusCode.NotFound ) {
-					RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
-					throw exr;
+					throw new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
 				}
 
 				Stream resStream = httpresp.GetResponseStream();
@@ -75,8 +74,7 @@ namespace ellania.mellaro
 				httpresp.Close();
 
 				if( totalD == 0 ) {
-					RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "Zero-sized reply, can not get version data."  );
-					throw exr;
+					throw new RemoteDataDownloadingException( "Zero-sized reply, can not get version data."  );
 				}
 				
 				bool foundSomething = false;
@@ -110,7 +108,6 @@ namespace ellania.mellaro
 				}
 
 				if( foundSomething == false ) {
-					RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "Strange server reply, can not get version data!" );
 					if( verboseOutput ) {
 						Console.Error.WriteLine( "\n===========================================\n" );
 						Console.Error.WriteLine( "\nBuffer data received [" );
@@ -121,7 +118,7 @@ namespace ellania.mellaro
 						Console.Error.Write( "]\n" );
 						Console.Error.WriteLine( "\n===========================================\n" );
 					}
-					throw exr;
+					throw new RemoteDataDownloadingException( "Strange server reply, can not get version data!" );
 				}
 
 
@@ -129,8 +126,7 @@ namespace ellania.mellaro
 			} catch(WebException wex) {
 				throw new Exception( "\nThe following error occured: " + wex.ToString() );
 			} catch(Exception e) {
-				RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "Can not get version data.\nPlease, check your license key and try again.\nIf the problem persist - please, contact support team." , e ) ;
-				throw exr;
+				throw new RemoteDataDownloadingException( "Can not get version data.\nPlease, check your license key and try again.\nIf the problem persist - please, contact support team." , e ) ;
 			}
 		}
 		//######################################################################
@@ -155,8 +151,7 @@ namespace ellania.mellaro
 				HttpWebResponse httpresp = ( HttpWebResponse )httpreq.GetResponse();
 				Stream responseStream = httpresp.GetResponseStream();
 				if ( httpresp.StatusCode == HttpStatusCode.NotFound ) {
-					RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
-					throw exr;
+					throw new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
 				}
 
 				// So, we got responseStream here
@@ -218,20 +213,17 @@ namespace ellania.mellaro
 				if( webEx.Status == WebExceptionStatus.Timeout ) {
 				    if( verboseOutput )
 					Console.Error.WriteLine( webEx.ToString() );
-					RemoteDataDownloadingException remEx = new RemoteDataDownloadingException( "Timeout for: " + remotePath , webEx );
-					throw remEx;
+					throw new RemoteDataDownloadingException( "Timeout for: " + remotePath , webEx );
 				} 
 
 				if( verboseOutput )
 				    Console.Error.WriteLine( webEx.ToString() );
-				RemoteDataDownloadingException rEx = new RemoteDataDownloadingException( "Other webException for: " + remotePath , webEx );
-				throw rEx;
+				throw new RemoteDataDownloadingException( "Other webException for: " + remotePath , webEx );
 				
 			} catch( Exception e ) {
 				if( verboseOutput )
 				    Console.Error.WriteLine( e.ToString() );
-				RemoteDataDownloadingException ex = new RemoteDataDownloadingException(  "Can not get HDB for " + remotePath , e);
-				throw ex;
+				throw new RemoteDataDownloadingException(  "Can not get HDB for " + remotePath , e);
 			}
 		}
 		//######################################################################
@@ -253,8 +245,7 @@ namespace ellania.mellaro
 				HttpWebResponse httpresp = ( HttpWebResponse )httpreq.GetResponse();
 				Stream responseStream = httpresp.GetResponseStream();
 				if ( httpresp.StatusCode == HttpStatusCode.NotFound ) {
-					RemoteDataDownloadingException exr = new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
-					throw exr;
+					throw new RemoteDataDownloadingException( "404: Not found.\nAddidtional information:\n" + httpresp.StatusDescription );
 				}
 
 				// So, we got responseStream here, we're working with tree hash data
@@ -348,8 +339,7 @@ namespace ellania.mellaro
 				if( verboseOutput )
 				   Console.Error.WriteLine( e.ToString() );
 
-				PatchException ex = new PatchException( "Unable to verify content for " + localFile, e );
-				throw ex;
+				throw new PatchException( "Unable to verify content for " + localFile, e );
 			}
 		}
 		//######################################################################
@@ -496,8 +486,7 @@ namespace ellania.mellaro
 							FileStream fTmpDel = new FileStream( fLocalPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, FileOptions.DeleteOnClose );
 							fTmpDel.Close();
 						} catch( Exception del ) {
-							PatchException ex = new PatchException("Can not delete file" + fLocalPath, del );
-							throw ex;
+							throw new PatchException("Can not delete file" + fLocalPath, del );
 						}
 
 						bool hasChanges = false;
@@ -542,8 +531,7 @@ namespace ellania.mellaro
 									
 									// Compute SHA1 for block
 									if( HashMatch( ComputeBlockSHA1( bDecompressed ), remoteHashes.blockHashes[ i ].SHA1_data ) == false ) {
-										PatchException e = new PatchException( "Block [" + i + "] SHA1 mismatch in " + remoteName );
-										throw e;
+										throw new PatchException( "Block [" + i + "] SHA1 mismatch in " + remoteName );
 									}
 									
 									// Write it to file, with right offset
@@ -573,8 +561,7 @@ namespace ellania.mellaro
 					if( remoteHashes.fileLen > 0 ) {
 						if( verboseOutput )
 							Console.Error.WriteLine( "Can not get HashData blocks. Can not patch file." );
-						PatchException e = new PatchException( "Can not get HashData blocks." + remoteName );
-						throw e;
+						throw new PatchException( "Can not get HashData blocks." + remoteName );
 					}
 					
 				}
@@ -584,8 +571,7 @@ namespace ellania.mellaro
 				if( verboseOutput )
 					Console.Error.WriteLine( e.ToString() );
 
-				PatchException ex = new PatchException( "Unable to process URI " + remoteName, e );
-				throw ex;
+				throw new PatchException( "Unable to process URI " + remoteName, e );
 			}
 		}
 		//######################################################################
@@ -618,8 +604,7 @@ namespace ellania.mellaro
 				Stream resStream = httpresp.GetResponseStream();
 				
 				if( httpresp.StatusCode != HttpStatusCode.OK && httpresp.StatusCode != HttpStatusCode.PartialContent ) {
-					RemoteDataDownloadingException ex = new RemoteDataDownloadingException( "While getting remote blocks:\n" + httpresp.StatusDescription );
-					throw ex;
+					throw new RemoteDataDownloadingException( "While getting remote blocks:\n" + httpresp.StatusDescription );
 				}
 				
 				// So, we got responseStream here
@@ -641,8 +626,7 @@ namespace ellania.mellaro
 				if( verboseOutput )
 					Console.Error.WriteLine( e.ToString() );
 
-				PatchException ex = new PatchException( "Unable to fetch URI " + remoteName, e );
-				throw ex;
+				throw new PatchException( "Unable to fetch URI " + remoteName, e );
 			}
 			
 			return finalBuffer;
@@ -656,8 +640,7 @@ namespace ellania.mellaro
 				fs.SetLength( ( Int64 )len );
 				fs.Close(); fs = null;
 			} catch( Exception e ) {
-				PatchException ex = new PatchException( "Unable to set file " + fName + " length to " + len + " bytes.", e );	
-				throw ex;
+				throw new PatchException( "Unable to set file " + fName + " length to " + len + " bytes.", e );
 			}
 		}
 		//######################################################################
@@ -697,7 +680,7 @@ namespace ellania.mellaro
 				int curFileNum = 0;
 				foreach( FileInfo f in files ) {
 					if( verboseOutput )
-						Console.Error.WriteLine( "{0,-25} {1,25}", f.FullName, f.Length ); ;
+						Console.Error.WriteLine( "{0,-25} {1,25}", f.FullName, f.Length );
 
 					Uri curFileURI = new Uri( f.FullName );
 
@@ -715,7 +698,7 @@ namespace ellania.mellaro
 						thd.data[ curFileNum ].fileMode = 0;
 					} else {
 						Mono.Unix.Native.Stat statData = new Mono.Unix.Native.Stat();
-						int ret = Mono.Unix.Native.Syscall.lstat( f.FullName, out statData );
+						Mono.Unix.Native.Syscall.lstat( f.FullName, out statData );
 						thd.data[ curFileNum ].fileMode = ( ulong )(uint)statData.st_mode;
 						if( verboseOutput)
 							Console.Error.WriteLine( "Added file permission to thd: " + ( ulong )(uint)statData.st_mode );
@@ -758,7 +741,6 @@ namespace ellania.mellaro
 			}
 
 			try {
-				FileInfo fIG = new FileInfo(fName);
 				using( FileStream fs = File.OpenRead( fName ) ) {
 					SHA512 passWithSHA512 = new SHA512Managed();
 					hashData = passWithSHA512.ComputeHash( fs );
@@ -772,8 +754,7 @@ namespace ellania.mellaro
 				if( verboseOutput ) 
 				    Console.Error.WriteLine("The process failed: {0}", e.ToString());
 
-				PatchException ex = new PatchException( "Unable to compute SHA-512 for file " + fName, e );
-				throw ex;
+				throw new PatchException( "Unable to compute SHA-512 for file " + fName, e );
 			}
 		}
 
