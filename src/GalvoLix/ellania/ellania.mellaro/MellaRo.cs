@@ -699,9 +699,9 @@ namespace ellania.mellaro
 					} else {
 						Mono.Unix.Native.Stat statData = new Mono.Unix.Native.Stat();
 						Mono.Unix.Native.Syscall.lstat( f.FullName, out statData );
-						thd.data[ curFileNum ].fileMode = ( ulong )(uint)statData.st_mode;
+						thd.data[ curFileNum ].fileMode = ( ulong )statData.st_mode;
 						if( verboseOutput)
-							Console.Error.WriteLine( "Added file permission to thd: " + ( ulong )(uint)statData.st_mode );
+							Console.Error.WriteLine( "Added file permission to thd: " + ( ulong )statData.st_mode );
 
 					}
 
@@ -817,7 +817,7 @@ namespace ellania.mellaro
 						Console.Error.WriteLine( "File SHA-512 hash is: " + BitConverter.ToString(hashData) );
 
 					// Caclulate number of blocks for the file
-					Int64 totalBlocks = ( Int64 )fIG.Length / ( Int64 )bSize;
+					Int64 totalBlocks = fIG.Length / ( Int64 )bSize;
 					if( totalBlocks * ( Int64 ) bSize < fIG.Length ) {
 						totalBlocks++;
 					}
@@ -845,10 +845,10 @@ namespace ellania.mellaro
 
 						if( createCompressedData ) {
 							// SHA-1 is OK, now compress the data in block
-							byte[] gzDataB = Compress( blockData, ( UInt64 )0, ( UInt64 )dataLen  );
+							byte[] gzDataB = Compress( blockData, 0, ( UInt64 )dataLen  );
 							wrFS.Write( gzDataB, 0, gzDataB.Length );
 							hD.blockHashes[ i ].startOffset = CUR_OFF ;
-							hD.blockHashes[ i ].endOffset =  (ulong )CUR_OFF + ( ulong )gzDataB.Length;
+							hD.blockHashes[ i ].endOffset =  CUR_OFF + ( ulong )gzDataB.Length;
 							CUR_OFF += ( UInt64 )gzDataB.Length;
 							if( verboseOutput )
 								Console.Error.WriteLine( "(FS)Compression Block [" + i + "], size: " + dataLen  + ",Compressed size is: "  + gzDataB.Length );
@@ -937,7 +937,7 @@ namespace ellania.mellaro
 			File.SetCreationTimeUtc( fname, fCTimeUtc );
 			File.SetLastAccessTimeUtc( fname, fCTimeUtc );
 			File.SetLastWriteTimeUtc( fname, fCTimeUtc );
-			Mono.Unix.Native.Syscall.chmod( fname, ( FilePermissions )( int )fMode );
+			Mono.Unix.Native.Syscall.chmod( fname, ( FilePermissions )fMode );
 		}
 		//######################################################################
 		//######################################################################
