@@ -81,8 +81,8 @@ namespace ellania.mellaro
 
 				vData = new String( buffer, 0, totalD );
 				char[] splitChars = {'\n', '\r' };
-				string[] result1 = vData.Split( splitChars );
-				foreach( string s in result1 ) {
+				string[] lines = vData.Split( splitChars );
+				foreach( string s in lines ) {
 					string sTrim = s.Trim();
 					if( sTrim.Length < 1 )
 						continue;
@@ -766,7 +766,7 @@ namespace ellania.mellaro
 			SHA1 shaM = new SHA1CryptoServiceProvider();
 			byte[] hashData;
 			FileStream wrFS = null;
-			UInt64 CUR_OFF = 0; string hdbFilePath;
+			UInt64 curOffset = 0; string gzcFilePath;
 
 			HashData hD = new HashData ();
 			byte[] blockData = new byte[ bSize ];
@@ -783,19 +783,19 @@ namespace ellania.mellaro
 			if( hD.fileLen > 0 ) {
 				if( createCompressedData  ) {
 					// If we have block, save them to gzc file
-					hdbFilePath = patchDataDirectory + GetRelativeName( fName + gzcExt, buildDataDirectory );
+					gzcFilePath = patchDataDirectory + GetRelativeName( fName + gzcExt, buildDataDirectory );
 					if( verboseOutput )
-						Console.Error.WriteLine( "\nCompressed data file should be: |" + hdbFilePath + "|" );
+						Console.Error.WriteLine( "\nCompressed data file should be: |" + gzcFilePath + "|" );
 
 					//Split File by Folders and Create Directories to Save File (e.x. fileSaveDir/put/images/image.png)
-					string splitFolderName = (new FileInfo(hdbFilePath)).DirectoryName;
+					string splitFolderName = (new FileInfo(gzcFilePath)).DirectoryName;
 					if (!Directory.Exists(splitFolderName)) {
 						if( verboseOutput )
 							Console.Error.WriteLine( "\nDirectory |" + splitFolderName + "| does not exists, creating..." );
 						Directory.CreateDirectory(splitFolderName);
 					}
 
-					wrFS = new FileStream( hdbFilePath, FileMode.Create);
+					wrFS = new FileStream( gzcFilePath, FileMode.Create);
 				}
 
 				using( FileStream rfs = File.OpenRead(fName) ) {
@@ -847,9 +847,9 @@ namespace ellania.mellaro
 							// SHA-1 is OK, now compress the data in block
 							byte[] gzDataB = Compress( blockData, 0, ( UInt64 )dataLen  );
 							wrFS.Write( gzDataB, 0, gzDataB.Length );
-							hD.blockHashes[ i ].startOffset = CUR_OFF ;
-							hD.blockHashes[ i ].endOffset =  CUR_OFF + ( ulong )gzDataB.Length;
-							CUR_OFF += ( UInt64 )gzDataB.Length;
+							hD.blockHashes[ i ].startOffset = curOffset ;
+							hD.blockHashes[ i ].endOffset =  curOffset + ( ulong )gzDataB.Length;
+							curOffset += ( UInt64 )gzDataB.Length;
 							if( verboseOutput )
 								Console.Error.WriteLine( "(FS)Compression Block [" + i + "], size: " + dataLen  + ",Compressed size is: "  + gzDataB.Length );
 						}
